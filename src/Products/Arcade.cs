@@ -19,12 +19,17 @@ namespace Loadout.Products
         public int roundSeconds = 45;
         public int cooldownSeconds = 120;
         public string starterPermission = "mod";
+        // Saved lists replace the defaults below instead of adding to them.
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<TriviaQ> trivia = new List<TriviaQ> {
             new TriviaQ{ question="What planet is known as the Red Planet?", answer="Mars" },
             new TriviaQ{ question="How many continents are there?", answer="7" },
             new TriviaQ{ question="What is the chemical symbol for gold?", answer="Au" } };
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<string> words = new List<string> { "streamer", "keyboard", "victory", "pixel", "controller", "headset" };
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<string> typePhrases = new List<string> { "pog champ", "let's go", "gg ez", "first try" };
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<string> bingoEmotes = new List<string> { "PogChamp", "LUL", "Kappa" };
     }
 

@@ -28,6 +28,8 @@ namespace Loadout.Products
         /// Minutes after which escalation standing is meant to decay.
         /// </summary>
         public int decayMinutes = 60;
+        /// <summary>A saved ladder replaces the default one instead of adding to it.</summary>
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<EscStep> ladder = new List<EscStep> {
             new EscStep{ action="delete" }, new EscStep{ action="timeout", timeoutSeconds=60 },
             new EscStep{ action="timeout", timeoutSeconds=600 }, new EscStep{ action="ban" } };

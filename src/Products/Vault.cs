@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 
@@ -22,6 +23,7 @@ namespace Loadout.Products
         /// <summary>
         /// Default ranks by watched minutes, lowest first.
         /// </summary>
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<Rank> ranks = new List<Rank> { new Rank { name = "Newcomer", minutes = 0 }, new Rank { name = "Regular", minutes = 300 }, new Rank { name = "Veteran", minutes = 1500 }, new Rank { name = "Legend", minutes = 6000 } };
         public List<Reward> rewards = new List<Reward>();
     }
@@ -52,4 +54,39 @@ namespace Loadout.Products
     }
 
     sealed class CmdResult { public string reply; public string runAction; }
+
+    /// <summary>Viewer points; the data is loaded once on first use.</summary>
+    public static class Vault
+    {
+        private static readonly object Gate = new object();
+        private static VaultData _data;
+
+        private static string DataPath { get { return Paths.File("vault.json"); } }
+        public static VaultConfig Config { get { EnsureLoaded(); return _data.config; } }
+
+        private static void EnsureLoaded()
+        {
+            lock (Gate)
+            {
+                if (_data != null) return;
+                try { if (File.Exists(DataPath)) _data = JsonConvert.DeserializeObject<VaultData>(File.ReadAllText(DataPath)); } catch { }
+                if (_data == null) _data = new VaultData();
+            }
+        }
+        public static void Save() { lock (Gate) File.WriteAllText(DataPath, JsonConvert.SerializeObject(_data, Formatting.Indented)); }
+
+        /// <summary>Adds the amount to the user's balance and saves it.</summary>
+        public static void Award(Cph cph, string user, string display, long amount, string reason)
+        {
+            EnsureLoaded();
+            lock (Gate)
+            {
+                UserPoints p;
+                if (!_data.points.TryGetValue(user, out p)) _data.points[user] = p = new UserPoints { name = string.IsNullOrEmpty(display) ? user : display };
+                p.amount += amount;
+            }
+            Save();
+            cph.LogInfo("[Vault] " + user + " +" + amount + " " + Config.currencyName + " (" + reason + ")");
+        }
+    }
 }
