@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -24,7 +25,10 @@ namespace Loadout
         {
             string html;
             using (var r = new StreamReader(typeof(Entry).Assembly.GetManifestResourceStream("Loadout.Ui.loadout.html"))) html = r.ReadToEnd();
-            var t = new Thread(() => Application.Run(new LoadoutWindow("Loadout", html, (msg, w) => OnPageMessage(cph, msg, w))));
+            var t = new Thread(() => Application.Run(new LoadoutWindow("Loadout", html, (msg, w) =>
+            {
+                try { OnPageMessage(cph, msg, w); } catch (Exception ex) { cph.LogError("[Loadout] page message failed: " + ex.Message); }
+            })));
             t.SetApartmentState(ApartmentState.STA);
             t.IsBackground = true;
             t.Start();

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Collections.Generic;
+using System.Reflection;
 using Loadout.Products;
 using Xunit;
 using static Loadout.Tests.RecordingCph;
@@ -40,6 +41,19 @@ namespace Loadout.Tests
             Hotkeys.OnChat(cph, Msg("fay", "!once"));
             Hotkeys.OnChat(cph, Msg("gus", "!once", 4));
             Assert.Equal(new[] { "twitch: eve lurks", "twitch: once" }, cph.Calls);
+        }
+
+        [Fact]
+        public void UnreadableFileIsKeptWhenTheSeedIsSavedOverIt()
+        {
+            string broken = "{ \"commands\": [ { \"trigger\": \"!mine\" }, ";
+            File.WriteAllText(Paths.File("hotkeys.json"), broken);
+            typeof(Hotkeys).GetField("_cfg", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            var cph = new RecordingCph();
+            Hotkeys.OnChat(cph, Msg("kim", "!discord"));
+            Hotkeys.Apply(Hotkeys.Config);
+            Assert.Equal(new[] { "twitch: Join the Discord: https://discord.gg/your-invite" }, cph.Calls);
+            Assert.Equal(broken, File.ReadAllText(Paths.File("hotkeys.json.bad")));
         }
     }
 }

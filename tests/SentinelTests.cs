@@ -32,10 +32,10 @@ namespace Loadout.Tests
         }
 
         [Fact]
-        public void PermitLetsOneUsersLinkThrough()
+        public void PermitAndAllowedDomainsLetOnlyTheirLinksThrough()
         {
             var c = new SentinelConfig { enabled = true };
-            c.links.enabled = true; c.links.action = "delete";
+            c.links.enabled = true; c.links.action = "delete"; c.links.allowedDomains.Add("youtube.com");
             Sentinel.Apply(c);
             var cph = new RecordingCph();
             Sentinel.OnChat(cph, Msg("modmo", "!permit @Pat", 3));
@@ -44,7 +44,24 @@ namespace Loadout.Tests
             Sentinel.OnChat(cph, Msg("pat", "see https://clips.example.com"));
             var other = Msg("quinn", "see example.gg");
             Sentinel.OnChat(cph, other);
-            Assert.Equal(new[] { "twitch: @@Pat you may post a link (120s).", "delete twitch " + other.MessageId }, cph.Calls);
+            Sentinel.OnChat(cph, Msg("quinn", "https://www.youtube.com/watch?v=1"));
+            var mixed = Msg("quinn", "youtube.com/live and example.gg");
+            Sentinel.OnChat(cph, mixed);
+            Assert.Equal(new[] { "twitch: @@Pat you may post a link (120s).", "delete twitch " + other.MessageId, "delete twitch " + mixed.MessageId }, cph.Calls);
+        }
+
+        [Fact]
+        public void CapsAndSymbolRulesPassMessagesWithNothingToCount()
+        {
+            var c = new SentinelConfig { enabled = true };
+            c.caps.enabled = true; c.caps.minLength = 0; c.symbols.enabled = true; c.symbols.minLength = 0;
+            Sentinel.Apply(c);
+            var cph = new RecordingCph();
+            Sentinel.OnChat(cph, Msg("tam", "2024"));
+            Sentinel.OnChat(cph, Msg("tam", " "));
+            var loud = Msg("tam", "WOW");
+            Sentinel.OnChat(cph, loud);
+            Assert.Equal(new[] { "delete twitch " + loud.MessageId, "timeout twitch tam 600 Excessive caps" }, cph.Calls);
         }
 
         [Fact]

@@ -36,10 +36,7 @@ namespace Loadout.Products
     public static class Arcade
     {
         private static readonly object Gate = new object();
-        /// <summary>
-        /// Fixed seed: the sequence of picks repeats on every process start.
-        /// </summary>
-        private static readonly Random Rng = new Random(98765);
+        private static readonly Random Rng = new Random();
         private static ArcadeConfig _cfg;
         private static System.Threading.Timer _timer;
         private static Cph _cph;
@@ -56,9 +53,11 @@ namespace Loadout.Products
             lock (Gate)
             {
                 if (_cfg != null) return;
-                // A missing, unreadable or malformed file falls back to defaults instead of
-                // failing.
-                try { if (File.Exists(ConfigPath)) _cfg = JsonConvert.DeserializeObject<ArcadeConfig>(File.ReadAllText(ConfigPath)); } catch { }
+                // A missing or malformed file falls back to defaults; one that fails to load is
+                // first copied to arcade.json.bad, so a later save can't lose it, and if even the
+                // copy fails the load throws and is tried again on the next call.
+                try { if (File.Exists(ConfigPath)) _cfg = JsonConvert.DeserializeObject<ArcadeConfig>(File.ReadAllText(ConfigPath)); }
+                catch { File.Copy(ConfigPath, ConfigPath + ".bad", true); }
                 if (_cfg == null) _cfg = new ArcadeConfig();
             }
         }

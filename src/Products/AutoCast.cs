@@ -49,7 +49,8 @@ namespace Loadout.Products
             lock (Gate)
             {
                 if (_cfg != null) return;
-                try { if (File.Exists(ConfigPath)) _cfg = JsonConvert.DeserializeObject<AutoCastConfig>(File.ReadAllText(ConfigPath)); } catch { }
+                try { if (File.Exists(ConfigPath)) _cfg = JsonConvert.DeserializeObject<AutoCastConfig>(File.ReadAllText(ConfigPath)); }
+                catch { File.Copy(ConfigPath, ConfigPath + ".bad", true); }
                 if (_cfg == null) _cfg = new AutoCastConfig();
                 foreach (var c in _cfg.casts) if (string.IsNullOrEmpty(c.id)) c.id = Guid.NewGuid().ToString("N");
             }

@@ -39,7 +39,10 @@ namespace Loadout.Products
             lock (Gate)
             {
                 if (_cfg != null) return;
-                try { if (File.Exists(ConfigPath)) _cfg = JsonConvert.DeserializeObject<HotkeysConfig>(File.ReadAllText(ConfigPath)); } catch { }
+                // A file that fails to load is first kept as hotkeys.json.bad, so saving the seed
+                // commands can't lose it; if even the copy fails, the load throws and is retried.
+                try { if (File.Exists(ConfigPath)) _cfg = JsonConvert.DeserializeObject<HotkeysConfig>(File.ReadAllText(ConfigPath)); }
+                catch { File.Copy(ConfigPath, ConfigPath + ".bad", true); }
                 if (_cfg == null) _cfg = Seed();
                 // Ids are filled in so Apply can match commands across UI edits.
                 foreach (var c in _cfg.commands) if (string.IsNullOrEmpty(c.id)) c.id = Guid.NewGuid().ToString("N");

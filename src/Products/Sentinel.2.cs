@@ -57,9 +57,11 @@ namespace Loadout.Products
             lock (Gate)
             {
                 if (_cfg != null) return;
-                // A missing or unreadable file falls through to defaults; any parse error is
-                // swallowed.
-                try { if (File.Exists(ConfigPath)) _cfg = JsonConvert.DeserializeObject<SentinelConfig>(File.ReadAllText(ConfigPath)); } catch { }
+                // A missing or malformed file falls through to defaults; one that fails to load is
+                // first kept as sentinel.json.bad, and if even that copy fails the load throws and
+                // is tried again on the next call.
+                try { if (File.Exists(ConfigPath)) _cfg = JsonConvert.DeserializeObject<SentinelConfig>(File.ReadAllText(ConfigPath)); }
+                catch { File.Copy(ConfigPath, ConfigPath + ".bad", true); }
                 if (_cfg == null) _cfg = new SentinelConfig();
                 // Null sub-objects are filled in because a saved file may omit them, and later
                 // code reads their fields without null checks.
@@ -251,15 +253,16 @@ namespace Loadout.Products
         static bool CapsHit(CapsRule r, string msg)
         {
             char[] letters = msg.Where(char.IsLetter).ToArray();
-            if (letters.Length < r.minLength) return false;
+            if (letters.Length == 0 || letters.Length < r.minLength) return false;
             // Integer percent of letters that are uppercase; e.g. 7 of 10 letters gives 70, a hit
-            // when percent is 70 or less. Non-letters are ignored.
+            // when percent is 70 or less. Non-letters are ignored, and a message without letters
+            // never hits.
             return (letters.Count(char.IsUpper) * 100) / letters.Length >= r.percent;
         }
         static bool SymbolHit(SymbolRule r, string msg)
         {
             char[] c = msg.Where(ch => !char.IsWhiteSpace(ch)).ToArray();
-            if (c.Length < r.minLength) return false;
+            if (c.Length == 0 || c.Length < r.minLength) return false;
             // Integer percent of non-space characters that are neither letters nor digits; e.g. 3
             // of 8 gives 37.
             return (c.Count(ch => !char.IsLetterOrDigit(ch)) * 100) / c.Length >= r.percent;
@@ -287,10 +290,14 @@ namespace Loadout.Products
             }
             if (r.allowedDomains != null && r.allowedDomains.Count > 0)
             {
-                string low = m.Message.ToLowerInvariant();
-                // Plain substring check, so an allowed domain anywhere in the message lets every
-                // link in it through.
-                foreach (string d in r.allowedDomains) if (!string.IsNullOrWhiteSpace(d) && low.Contains(d.ToLowerInvariant())) return false;
+                // Each link must hold an allowed domain (a plain substring check); one that holds
+                // none is a hit even when another link in the message is allowed.
+                foreach (Match u in UrlRx.Matches(m.Message))
+                {
+                    string low = u.Value.ToLowerInvariant();
+                    if (!r.allowedDomains.Any(d => !string.IsNullOrWhiteSpace(d) && low.Contains(d.ToLowerInvariant()))) return true;
+                }
+                return false;
             }
             return true;
         }

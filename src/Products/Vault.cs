@@ -69,7 +69,8 @@ namespace Loadout.Products
             lock (Gate)
             {
                 if (_data != null) return;
-                try { if (File.Exists(DataPath)) _data = JsonConvert.DeserializeObject<VaultData>(File.ReadAllText(DataPath)); } catch { }
+                try { if (File.Exists(DataPath)) _data = JsonConvert.DeserializeObject<VaultData>(File.ReadAllText(DataPath)); }
+                catch { File.Copy(DataPath, DataPath + ".bad", true); }
                 if (_data == null) _data = new VaultData();
             }
         }
