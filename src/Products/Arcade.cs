@@ -138,18 +138,18 @@ namespace Loadout.Products
                 }
             }
             // answer check
-            bool won = false; string type2 = null;
+            bool won = false; string gameType = null;
             lock (Gate)
             {
                 // Winning is decided and the round closed inside the lock, so two simultaneous
                 // correct messages yield one winner.
-                if (_active && MatchesAnswer(msg)) { won = true; type2 = _gameType; _active = false; _lastGameEndUtc = DateTime.UtcNow; }
+                if (_active && MatchesAnswer(msg)) { won = true; gameType = _gameType; _active = false; _lastGameEndUtc = DateTime.UtcNow; }
             }
             if (won)
             {
                 // The payout happens outside the lock; _answer is read after release but is only
                 // replaced when a new game starts.
-                Vault.Award(cph, m.User, m.Display, _cfg.payout, "arcade:" + type2);
+                Vault.Award(cph, m.User, m.Display, _cfg.payout, "arcade:" + gameType);
                 string who = string.IsNullOrEmpty(m.Display) ? m.User : m.Display;
                 cph.Broadcast(string.Format("🎉 @{0} wins {1:N0} {2}! (answer: {3})", who, _cfg.payout, Vault.Config.currencyName, _answer));
             }

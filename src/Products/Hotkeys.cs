@@ -131,15 +131,15 @@ namespace Loadout.Products
                 cmd.lastUsedUtc = DateTime.UtcNow;
             }
             string who = string.IsNullOrEmpty(m.Display) ? m.User : m.Display;
-            long c2 = cmd.count;
+            long count = cmd.count;
             // The count advances and the file is saved only when the response shows {count}, so
             // every such use writes to disk.
-            if (cmd.response.Contains("{count}")) { lock (Gate) { c2 = ++cmd.count; } Save(); }
+            if (cmd.response.Contains("{count}")) { lock (Gate) { count = ++cmd.count; } Save(); }
             string text = cmd.response
                 .Replace("{user}", who)
                 .Replace("{target}", string.IsNullOrEmpty(target) ? who : target)
                 .Replace("{message}", rest)
-                .Replace("{count}", c2.ToString());
+                .Replace("{count}", count.ToString());
             cph.Reply(m.Platform, text);
             // optional sound set on the command
             if (!string.IsNullOrWhiteSpace(cmd.sound))

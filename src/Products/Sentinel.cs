@@ -113,27 +113,27 @@ namespace Loadout.Products
             }
 
             // !permit <user> / !nuke <phrase>, mods and broadcaster only
-            string st = m.Message.TrimStart();
-            if (st.StartsWith("!permit", StringComparison.OrdinalIgnoreCase) && m.Rank() >= 3)
+            string trimmed = m.Message.TrimStart();
+            if (trimmed.StartsWith("!permit", StringComparison.OrdinalIgnoreCase) && m.Rank() >= 3)
             {
                 // Split on the untrimmed-start text trimmed again, so "!permit @name" gives
                 // "@name" at index 1; the permit key drops the @ and lowercases.
-                string[] pp = m.Message.Trim().Split(' ');
-                if (pp.Length > 1)
+                string[] parts = m.Message.Trim().Split(' ');
+                if (parts.Length > 1)
                 {
                     // A permit lasts 120 seconds and is consumed on the first blocked-link check
                     // after it expires.
-                    lock (Gate) Permits[pp[1].TrimStart('@').ToLowerInvariant()] = DateTime.UtcNow.AddSeconds(120);
-                    cph.Reply(m.Platform, "@" + pp[1] + " you may post a link (120s).");
+                    lock (Gate) Permits[parts[1].TrimStart('@').ToLowerInvariant()] = DateTime.UtcNow.AddSeconds(120);
+                    cph.Reply(m.Platform, "@" + parts[1] + " you may post a link (120s).");
                 }
                 return;
             }
-            if (st.StartsWith("!nuke", StringComparison.OrdinalIgnoreCase) && m.Rank() >= 3)
+            if (trimmed.StartsWith("!nuke", StringComparison.OrdinalIgnoreCase) && m.Rank() >= 3)
             {
                 // Substring(5) strips "!nuke"; the rest, lowercased, is the phrase, and an empty
                 // phrase does nothing.
-                string np = m.Message.Trim().Substring(5).Trim().ToLowerInvariant();
-                if (np.Length > 0) Nuke(cph, np);
+                string phrase = m.Message.Trim().Substring(5).Trim().ToLowerInvariant();
+                if (phrase.Length > 0) Nuke(cph, phrase);
                 return;
             }
             // Broadcaster and mods are exempt from moderation entirely
