@@ -21,7 +21,7 @@ namespace Loadout.Ui
             this.Width = 1180; this.Height = 760; this.MinimumSize = new System.Drawing.Size(900, 600);
             this.StartPosition = FormStartPosition.CenterScreen;
             this.BackColor = System.Drawing.Color.FromArgb(13, 14, 18);
-            _web = new WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = System.Drawing.Color.FromArgb(13,14,18) };
+            _web = new WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = this.BackColor };
             this.Controls.Add(_web);
             // Load fires after the handle exists, so WebView2 initialisation starts only once the
             // form can host it; the async void handler means failures surface through InitAsync's
@@ -59,7 +59,7 @@ namespace Loadout.Ui
                 // Any startup failure (missing runtime, locked profile) is shown in-window instead
                 // of throwing out of the Load handler.
                 var lbl = new Label { Dock = DockStyle.Fill, ForeColor = System.Drawing.Color.Gainsboro,
-                    BackColor = System.Drawing.Color.FromArgb(13,14,18), TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
+                    BackColor = this.BackColor, TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
                     Font = new System.Drawing.Font("Segoe UI", 10f), Text = "Loadout could not start the embedded browser (WebView2).\r\n\r\n" + ex.Message };
                 this.Controls.Add(lbl); lbl.BringToFront();
             }
